@@ -247,8 +247,9 @@ public class SqlServer
                         }
                         else
                         {
-                            W.Write((short)(Row[i].ToString().Length * 2));
-                            W.Write(Encoding.Unicode.GetBytes(Row[i].ToString()));
+                            byte[] Text = Encoding.Unicode.GetBytes(Row[i].ToString());
+                            W.Write((short)Text.Length);
+                            W.Write(Text);
                         }
                     }
                 }
