@@ -111,8 +111,17 @@ public class ODS_HumClockRec_DataReader
             myCommand.Parameters.AddWithValue("Sdate", iS_ClockDate);
             myCommand.Parameters.AddWithValue("Edate", iE_ClockDate);
             myConn.Open();
-            // The caller must close the reader, which also closes the connection.
-            return myCommand.ExecuteReader(CommandBehavior.CloseConnection);
+            // The caller must close the reader, which also closes the connection; if no reader is
+            // made, the connection is closed here.
+            try
+            {
+                return myCommand.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                myConn.Close();
+                throw;
+            }
         }
         else
         {
@@ -153,7 +162,15 @@ public class ODS_HumClockRec_DataReader
             myCommand.CommandText = Sql_Cmd;
             myCommand.Parameters.AddWithValue("mg_id", mg_id);
             myConn.Open();
-            return myCommand.ExecuteReader(CommandBehavior.CloseConnection);
+            try
+            {
+                return myCommand.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                myConn.Close();
+                throw;
+            }
         }
 
     }
@@ -211,14 +228,20 @@ public class ODS_HumClockRec_DataReader
             myCommand.Parameters.AddWithValue("Edate", iE_ClockDate);
 
             myConn.Open();
-            // Count(*) yields an int, which makes this cast hold.
-            Result_Cnt = (int)myCommand.ExecuteScalar();
-            myCommand.Dispose();
-            myConn.Close();
-            // The count is stored under one fixed cache key that every caller shares, and the
-            // return value is read back from it.
+            try
+            {
+                // Count(*) yields an int, which makes this cast hold.
+                Result_Cnt = (int)myCommand.ExecuteScalar();
+            }
+            finally
+            {
+                myCommand.Dispose();
+                myConn.Close();
+            }
+            // The count is stored under one fixed cache key that every caller shares, so this
+            // call's own count is returned rather than read back from it.
             currentContext.Cache["GetCount_HumClockRec"] = Result_Cnt;
-            return (int)currentContext.Cache["GetCount_HumClockRec"];
+            return Result_Cnt;
         }
         else
         {
@@ -253,11 +276,17 @@ public class ODS_HumClockRec_DataReader
             myCommand.Parameters.AddWithValue("mg_id", mg_id);
 
             myConn.Open();
-            Result_Cnt = (int)myCommand.ExecuteScalar();
-            myCommand.Dispose();
-            myConn.Close();
+            try
+            {
+                Result_Cnt = (int)myCommand.ExecuteScalar();
+            }
+            finally
+            {
+                myCommand.Dispose();
+                myConn.Close();
+            }
             currentContext.Cache["GetCount_HumClockRec"] = Result_Cnt;
-            return (int)currentContext.Cache["GetCount_HumClockRec"];
+            return Result_Cnt;
         }
 
     }
