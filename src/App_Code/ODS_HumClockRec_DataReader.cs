@@ -68,8 +68,8 @@ public class ODS_HumClockRec_DataReader
 
             // Both bounds go through Gf.Date_2_Int so they compare against the integer ClockDate
             // column.
-            int iS_ClockDate = System.Convert.ToInt32(Gf.Date_2_Int(nowLastDate));
-            int iE_ClockDate = System.Convert.ToInt32(Gf.Date_2_Int(nowTodayStartDate));
+            int iS_ClockDate = Gf.Date_2_Int(nowLastDate);
+            int iE_ClockDate = Gf.Date_2_Int(nowTodayStartDate);
 
             String Sql_Cmd_Main = "";
             Sql_Cmd_Main = ""
@@ -194,8 +194,8 @@ public class ODS_HumClockRec_DataReader
             DateTime nowLastDate = System.DateTime.Now.AddDays(-14);
             DateTime nowTodayStartDate = System.DateTime.Now;
 
-            int iS_ClockDate = System.Convert.ToInt32(Gf.Date_2_Int(nowLastDate));
-            int iE_ClockDate = System.Convert.ToInt32(Gf.Date_2_Int(nowTodayStartDate));
+            int iS_ClockDate = Gf.Date_2_Int(nowLastDate);
+            int iE_ClockDate = Gf.Date_2_Int(nowTodayStartDate);
 
             Sql_Cmd = ""
                         + "SELECT IDENTITY(int, 1, 1) AS RowNumber, c.SourceText,c.ClockDate,c.ClockTime,c.PersonID INTO #temp ";
